@@ -29,10 +29,16 @@ namespace TreeSuitEngine
         private AnimationState animIdle;
         private AnimationState animWalk;
         private AnimationState currentAnimation;
+        /// <summary>
+        /// False while the weights still move from the other animation to currentAnimation.
+        /// </summary>
         private bool inCurrentAnimation = false;
+        /// <summary>
+        /// Progress of the blend into currentAnimation, from 0 to 1.
+        /// </summary>
         private float animTransTime = 0;
         /// <summary>
-        /// Set but not read anywhere in this class.
+        /// Blend progress per second, so a switch between idle and walk takes a quarter second.
         /// </summary>
         private float animTransSpeed = 4.0f;
         private float animSpeed;
@@ -74,6 +80,7 @@ namespace TreeSuitEngine
                 animWalk.Weight = 0;
 
                 currentAnimation = animIdle;
+                inCurrentAnimation = true;
             }
 
             body.ForceCallback += new ForceCallbackHandler(body_ForceCallback);
@@ -145,6 +152,39 @@ namespace TreeSuitEngine
 
             contactLastFrame = contactingPlayer;
             contactingPlayer = false;
+        }
+
+        /// <summary>
+        /// Walks while upright and moving; stands idle while tipped, still, or for a second after
+        /// the player touched it. A switch blends the weights over 1 / animTransSpeed seconds, and
+        /// both animations advance at animSpeed.
+        /// </summary>
+        public void FrameStarted(float elapsedTime)
+        {
+            if (contactingPlayerTimer > 0)
+                contactingPlayerTimer -= elapsedTime;
+            if (currentAnimation == null)
+                return;
+
+            Vector3 velocity = body.Velocity;
+            velocity.y = 0;
+            AnimationState wanted = (!tipped && contactingPlayerTimer <= 0 && velocity.Length > 1.0f) ? animWalk : animIdle;
+            if (wanted != currentAnimation)
+            {
+                currentAnimation = wanted;
+                inCurrentAnimation = false;
+                animTransTime = currentAnimation.Weight;
+            }
+            if (!inCurrentAnimation)
+            {
+                float step = elapsedTime * animTransSpeed;
+                animTransTime = System.Math.Min(animTransTime + step, 1.0f);
+                currentAnimation.Weight = animTransTime;
+                SubtractWeight(currentAnimation == animIdle ? animWalk : animIdle, step);
+                inCurrentAnimation = animTransTime >= 1.0f;
+            }
+            animIdle.AddTime(elapsedTime * animSpeed);
+            animWalk.AddTime(elapsedTime * animSpeed);
         }
 
         private void SubtractWeight(AnimationState animState, float amount)

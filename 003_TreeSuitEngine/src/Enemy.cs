@@ -1,7 +1,7 @@
 using MogreNewt;
 using CreationEngine;
 using Mogre;
-using CreationEngine.Weapons;
+using Math = System.Math;
 using System;
 using CreationEngine.Characters;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CreationEngine;
-using CreationEngine.InputManagers;
 using Mogre;
 using System.Diagnostics;
 

@@ -1,7 +1,6 @@
 using MOIS;
 using CreationEngine;
 using CreationEngine.Characters;
-using CreationEngine.InputManagers;
 using MogreNewt;
 using Mogre;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Mogre;
+using Math = System.Math;
 using MOIS;
 using CreationEngine;
 using CreationEngine.Characters;
@@ -330,7 +331,7 @@ namespace TreeSuit
         /// Moves to the next cutscene image on a left click. After the last one the handler removes
         /// itself and play resumes.
         /// </summary>
-        private void GameState_MouseDown(MouseButtonID pressed, int x, int y)
+        private void GameState_MouseDown(MouseButtonID pressed, float x, float y)
         {
             if (inDanceState) return;
             

@@ -134,7 +134,7 @@ namespace TreeSuit
 			return true;
 		}
 
-        private void GameState_MouseDown(MOIS.MouseButtonID pressed, int x, int y)
+        private void GameState_MouseDown(MOIS.MouseButtonID pressed, float x, float y)
         {
             Continue();
         }
