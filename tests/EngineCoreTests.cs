@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using System.Windows.Forms;
 using CreationEngine;
+using CreationEngine.ExampleApplication;
 using CreationEngine.States;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -76,6 +78,88 @@ namespace Tests
             dance.GoTo("Game");
             Assert.Equal(new[] { "Dance.Enter", "Dance.Exit", "Game.Exit", "Game.Enter" }, log);
             Assert.Same(game, manager.Current);
+        }
+
+        private class CountingApp : EngineApp
+        {
+            public int Inits;
+            public override void Init() { Inits++; }
+        }
+
+        [Fact]
+        public void AppStartsFromTheResourcesConfigAndRunsUntilClosing()
+        {
+            File.WriteAllText(Path.Combine(folder, "resources.cfg"), "# test\n[General]\nFileSystem=sub\n\n[Extra]\nFileSystem=.\n");
+            File.WriteAllText(Path.Combine(folder, "sub", "OgreDebugPanel.overlay"),
+                "Core/DebugOverlay\n{\n container Panel(Core/DebugPanel)\n {\n  element TextArea(Core/DebugText)\n  {\n  }\n }\n}\n");
+            string current = Directory.GetCurrentDirectory();
+            CountingApp app = new CountingApp { ShowDebugOverlay = false };
+            try
+            {
+                Directory.SetCurrentDirectory(folder);
+                Assert.True(app.Initialize());
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
+            try
+            {
+                Assert.Equal(1, app.Inits);
+                Assert.NotNull(app.inputKeyboard);
+                Assert.NotNull(app.inputMouse);
+                Assert.True(ResourceGroupManager.Singleton.ResourceGroupExists("Extra"));
+                Overlay debug = OverlayManager.Singleton.GetByName("Core/DebugOverlay");
+                Assert.False(debug.IsVisible);
+                app.ShowDebugOverlay = true;
+                Assert.True(debug.IsVisible);
+
+                // The loading screen shows its text and goes away; its names are free again.
+                LoadingScreen loading = new LoadingScreen();
+                for (int i = 0; i < 2; i++)
+                {
+                    loading.Start(app.window);
+                    loading.SetText("Level");
+                    Assert.Contains(OverlayManager.Singleton.GetByName("CreationEngine/LoadingScreen/Overlay").IsVisible ? "Level" : "", OverlayManager.Singleton.GetOverlayElement("CreationEngine/LoadingScreen/Text").Caption);
+                    loading.Finish();
+                    Assert.Null(OverlayManager.Singleton.GetByName("CreationEngine/LoadingScreen/Overlay"));
+                }
+
+                int frames = 0;
+                app.mRoot.FrameStarted += evt => { if (++frames == 3) app.SetClosing(); return true; };
+                app.StartRendering();
+                Assert.Equal(3, frames);
+            }
+            finally
+            {
+                app.mRoot.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ConfigWindowOpensTheRenderWindowOnOk()
+        {
+            Root root = new Root();
+            try
+            {
+                using (ConfigWindow dialog = new ConfigWindow(root))
+                {
+                    dialog.Shown += (s, e) => dialog.cancelButton.PerformClick();
+                    Assert.Equal(DialogResult.Cancel, dialog.ShowDialog());
+                    Assert.Null(dialog.Window);
+                }
+                using (ConfigWindow dialog = new ConfigWindow(root))
+                {
+                    dialog.Shown += (s, e) => { dialog.qualityBox.SelectedIndex = 0; dialog.okButton.PerformClick(); };
+                    Assert.Equal(DialogResult.OK, dialog.ShowDialog());
+                    Assert.Equal("Low", dialog.Configuration.Quality.Split(' ')[0]);
+                    Assert.False(dialog.Window.IsClosed);
+                }
+            }
+            finally
+            {
+                root.Dispose();
+            }
         }
 
         private static Keyboard NewKeyboard()

@@ -66,7 +66,7 @@ namespace Bossmen
         {
             dead = true;
             Body.Omega = Vector3.ZERO;
-            string template = explosionType == ExplosionTypes.Large ? "ExplosionLarge" : "ExplosionMedium";
+            string template = "Explosion" + explosionType;
             ParticleSystem explosion = gameState.SceneMgr.CreateParticleSystem(ID + "_explosion", template);
             SceneNode explosionNode = gameState.SceneMgr.RootSceneNode.CreateChildSceneNode(ID + "_explosion_Node");
             explosionNode.AttachObject(explosion);

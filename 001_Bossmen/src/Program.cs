@@ -25,7 +25,6 @@ namespace Bossmen
         {
             BossmenApp app = new BossmenApp();
             app.ConfigDialog = false;
-            app.ShowDebugOverlay = false;
             try
             {
                 if (app.Initialize())

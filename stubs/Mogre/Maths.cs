@@ -74,7 +74,6 @@ namespace Mogre
             get { Vector3 v = this; v.Normalise(); return v; }
         }
 
-        /// <summary>Makes the vector unit length and returns its previous length.</summary>
         public float Normalise()
         {
             float len = Length;
@@ -90,7 +89,6 @@ namespace Mogre
         public Vector3 CrossProduct(Vector3 v) { return new Vector3(y * v.z - z * v.y, z * v.x - x * v.z, x * v.y - y * v.x); }
         public float Distance(Vector3 v) { return (this - v).Length; }
 
-        /// <summary>The shortest rotation that turns this direction into dest.</summary>
         public Quaternion GetRotationTo(Vector3 dest, Vector3 fallbackAxis)
         {
             Vector3 v0 = NormalisedCopy, v1 = dest.NormalisedCopy;
@@ -140,7 +138,6 @@ namespace Mogre
 
         public Quaternion(float w, float x, float y, float z) { this.w = w; this.x = x; this.y = y; this.z = z; }
 
-        /// <summary>Rotation by angle about a unit-length axis.</summary>
         public Quaternion(Radian angle, Vector3 axis)
         {
             float half = angle.ValueRadians * 0.5f, s = Math.Sin(half);
@@ -154,7 +151,6 @@ namespace Mogre
         public Vector3 ZAxis { get { return this * Vector3.UNIT_Z; } }
         private float Norm { get { return w * w + x * x + y * y + z * z; } }
 
-        /// <summary>Makes the quaternion unit length and returns its previous length.</summary>
         public float Normalise()
         {
             float len = Math.Sqrt(Norm);
@@ -200,7 +196,6 @@ namespace Mogre
         }
     }
 
-    /// <summary>A 3x3 matrix, indexed [row, column].</summary>
     public partial class Matrix3
     {
         private readonly float[,] m = new float[3, 3];

@@ -57,7 +57,6 @@ namespace Mogre
         public void Show() { IsVisible = true; }
         public void Hide() { IsVisible = false; }
 
-        /// <summary>The element's rectangle in window pixels, given its parent's top-left corner.</summary>
         internal RectangleF PixelRect(float px, float py, int w, int h)
         {
             if (MetricsMode == GuiMetricsMode.GMM_PIXELS)
@@ -365,7 +364,6 @@ namespace Mogre
             return f;
         }
 
-        /// <summary>Draws every shown overlay in ZOrder (lowest first).</summary>
         internal void Paint(Graphics g, int w, int h)
         {
             foreach (Overlay o in overlays.Values.Where(v => v.IsVisible).OrderBy(v => v.ZOrder).ThenBy(v => v.Sequence).ToList())

@@ -15,7 +15,7 @@ namespace Mogre
 
     public partial class ResourceGroupManager
     {
-        private class Group
+        private partial class Group
         {
             public List<string> Locations = new List<string>();
             public bool Initialised;
@@ -23,7 +23,6 @@ namespace Mogre
 
         private static ResourceGroupManager singleton;
         private readonly Dictionary<string, Group> groups = new Dictionary<string, Group>();
-        /// <summary>Particle templates declared by scripts: name -> { emitters, affectors }.</summary>
         internal readonly Dictionary<string, int[]> ParticleTemplates = new Dictionary<string, int[]>();
 
         public static string DEFAULT_RESOURCE_GROUP_NAME { get { return "General"; } }
@@ -173,7 +172,6 @@ namespace Mogre
         public DataStreamPtr(string name, string fileName) { Name = name; FileName = fileName; }
 
         public string Name { get; private set; }
-        /// <summary>Full path of the file on disk.</summary>
         public string FileName { get; private set; }
         public string AsString() { return File.ReadAllText(FileName); }
         public void Close() { }
@@ -189,7 +187,6 @@ namespace Mogre
 
     public partial class TexturePtr : ResourcePtr
     {
-        /// <summary>Full path of the image file.</summary>
         public string FileName { get; internal set; }
     }
 

@@ -43,7 +43,6 @@ namespace Mogre
 
         public event FrameListener.FrameStartedHandler FrameStarted;
 
-        /// <summary>Opens (shows) the render window; the first one is the AutoCreatedWindow.</summary>
         public RenderWindow CreateRenderWindow(string title, uint width, uint height, bool fullScreen)
         {
             RenderWindow w = new RenderWindow(title, width, height, fullScreen);
@@ -153,7 +152,7 @@ namespace Mogre
         private readonly List<Viewport> viewports = new List<Viewport>();
         private Bitmap buffer;
 
-        private class RenderForm : Form
+        private partial class RenderForm : Form
         {
             internal Bitmap Shown;
 

@@ -146,7 +146,6 @@ namespace Mogre
         public Vector3 Position { get; set; }
         public Quaternion Orientation { get; set; }
 
-        /// <summary>True when the node hangs (through its parents) from its scene manager's root.</summary>
         public bool IsInSceneGraph
         {
             get
@@ -233,7 +232,6 @@ namespace Mogre
             return objects[index];
         }
 
-        /// <summary>Shows or hides the attached objects, and those of the children when cascading.</summary>
         public void SetVisible(bool visible, bool cascade)
         {
             foreach (MovableObject o in objects)
@@ -327,12 +325,10 @@ namespace Mogre
         public bool HasSkeleton { get { return true; } }
         public AnimationStateSet AllAnimationStates { get { return animations; } }
 
-        /// <summary>The fixed local box of every placeholder mesh.</summary>
         public AxisAlignedBox BoundingBox { get { return new AxisAlignedBox(-1, -1, -1, 1, 1, 1); } }
 
         public void SetMaterialName(string name) { MaterialName = name; }
 
-        /// <summary>Any name exists; each name has one state.</summary>
         public AnimationState GetAnimationState(string name) { return animations.GetAnimationState(name); }
 
         /// <summary>The fixed box scaled by the node's scale and moved to its position (rotation ignored).</summary>
