@@ -120,7 +120,8 @@ namespace Tests
                 {
                     loading.Start(app.window);
                     loading.SetText("Level");
-                    Assert.Contains(OverlayManager.Singleton.GetByName("CreationEngine/LoadingScreen/Overlay").IsVisible ? "Level" : "", OverlayManager.Singleton.GetOverlayElement("CreationEngine/LoadingScreen/Text").Caption);
+                    Assert.True(OverlayManager.Singleton.GetByName("CreationEngine/LoadingScreen/Overlay").IsVisible);
+                    Assert.Contains("Level", OverlayManager.Singleton.GetOverlayElement("CreationEngine/LoadingScreen/Text").Caption);
                     loading.Finish();
                     Assert.Null(OverlayManager.Singleton.GetByName("CreationEngine/LoadingScreen/Overlay"));
                 }

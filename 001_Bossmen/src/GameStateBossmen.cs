@@ -57,11 +57,10 @@ namespace Bossmen
         internal readonly List<Note> Notes = new List<Note>();
         internal MaterialID PlayerLaserMaterial, BossLaserMaterial, NoteMaterial, TerrainMaterial;
 
-        Body ground;
+        readonly List<Body> terrain = new List<Body>();
         float winTimer;
         bool restart;
         bool firstFrame;
-        float traceT;
 
         public GameStateBossmen(EngineApp app)
             : base(app)
@@ -78,7 +77,7 @@ namespace Bossmen
             sceneMgr.AmbientLight = new ColourValue(0.5f, 0.5f, 0.5f);
 
             CreateMaterials();
-            CreateArena();
+            CreateTerrain("Arena", new Vector3(ArenaSize, 100, ArenaSize), new Vector3(0, -50, 0));
 
             player = new PlayerBossmen(this, "hero.mesh", "Bossmen/Hero", new Vector3(5, 5, 5), true, false, CharacterBase.MovementControlTypes.Strafe);
             camera = player.Camera;
@@ -94,11 +93,12 @@ namespace Bossmen
             }
             else
             {
-                boss = new BossMusic(this, new Vector3(0, 1, 300));
-                player.Position = new Vector3(0, player.Size.y / 2, -300);
+                CreateTerrain("Stage", new Vector3(60, 10, 60), new Vector3(0, 5, 200));
+                boss = new BossMusic(this, new Vector3(0, 11, 200));
+                player.Position = new Vector3(0, player.Size.y / 2, -100);
                 player.CameraStyle = CameraStyles.Fixed;
-                camera.Position = new Vector3(0, 400, -900);
-                camera.LookAt(new Vector3(0, 0, 0));
+                camera.Position = new Vector3(0, 300, -600);
+                camera.LookAt(new Vector3(0, 0, 50));
             }
             winTimer = 0;
             restart = false;
@@ -143,22 +143,23 @@ namespace Bossmen
         }
 
         /// <summary>
-        /// A static box whose top is at height 0.
+        /// A static terrain box: the arena's ground (top at height 0) or the music boss's stage.
         /// </summary>
-        void CreateArena()
+        void CreateTerrain(string name, Vector3 size, Vector3 position)
         {
-            Entity entity = sceneMgr.CreateEntity("Arena", "arena.mesh");
+            Entity entity = sceneMgr.CreateEntity(name, "arena.mesh");
             entity.SetMaterialName("Bossmen/Arena");
-            SceneNode node = sceneMgr.RootSceneNode.CreateChildSceneNode("Arena_Node");
+            SceneNode node = sceneMgr.RootSceneNode.CreateChildSceneNode(name + "_Node");
             node.AttachObject(entity);
-            Vector3 size = entity.BoundingBox.Size;
-            node.SetScale(ArenaSize / size.x, 100 / size.y, ArenaSize / size.z);
+            Vector3 meshSize = entity.BoundingBox.Size;
+            node.SetScale(size.x / meshSize.x, size.y / meshSize.y, size.z / meshSize.z);
             Collision collision = new MogreNewt.CollisionPrimitives.ConvexHull(World, node);
-            ground = new Body(World, collision, (int)CollisionIdentifiers.TERRAIN);
+            Body body = new Body(World, collision, (int)CollisionIdentifiers.TERRAIN);
             collision.Dispose();
-            ground.MaterialGroupID = TerrainMaterial;
-            ground.AttachNode(node);
-            ground.SetPositionOrientation(new Vector3(0, -50, 0), Quaternion.IDENTITY);
+            body.MaterialGroupID = TerrainMaterial;
+            body.AttachNode(node);
+            body.SetPositionOrientation(position, Quaternion.IDENTITY);
+            terrain.Add(body);
         }
 
         public override void Clear()
@@ -173,16 +174,14 @@ namespace Bossmen
                 boss.Dispose();
                 boss = null;
             }
-            if (ground != null)
-            {
-                ground.Dispose();
-                ground = null;
-            }
+            foreach (Body body in terrain)
+                body.Dispose();
+            terrain.Clear();
             base.Clear();
         }
 
         /// <summary>
-        /// The player died: the level again.
+        /// The player died: the level starts again on the next frame.
         /// </summary>
         public void PlayerDied()
         {
@@ -202,6 +201,12 @@ namespace Bossmen
 
         void GameState_FrameStarted(float elapsedTime)
         {
+            if (restart)
+            {
+                restart = false;
+                ChangeState(this);
+                return;
+            }
             if (player == null || Paused)
                 return;
             player.FrameStarted(elapsedTime);
@@ -227,17 +232,10 @@ namespace Bossmen
                 }
             }
 
-            traceT += elapsedTime; if (traceT > 0.5f) { traceT = 0; CEDebug.WriteLine("TRACE p=" + player.Position + " cam=" + camera.Position + " b=" + boss.Position + " bdir=" + boss.Direction + " ph=" + player.Health + " bh=" + boss.Health + " active=" + Lasers.FindAll(l => l.Active).Count + " notes=" + Notes.FindAll(n => n.Active).Count); }
             debugData.SetInfo("Level", level.ToString());
             debugData.SetInfo("Health", player.Health.ToString());
             debugData.SetInfo("Boss", boss.Health.ToString());
             debugData.Show();
-
-            if (restart)
-            {
-                restart = false;
-                ChangeState(this);
-            }
         }
 
         void GameState_KeyDownQuit(string name, KeyCode pressed)

@@ -1,5 +1,8 @@
 using System;
+using System.Runtime.CompilerServices;
 using CreationEngine;
+
+[assembly: InternalsVisibleTo("Tests")]
 
 namespace Bossmen
 {

@@ -13,8 +13,8 @@ namespace Bossmen.Levels.Music
     public class Note
     {
         const int damage = 3;
-        const float speed = 150;
-        const float lift = 20;
+        const float speed = 200;
+        const float lift = 10;
 
         GameStateBossmen gameState;
         BossMusic boss;
@@ -46,6 +46,7 @@ namespace Bossmen.Levels.Music
             body = new Body(gameState.World, collision, (int)GameStateBossmen.CollisionIdentifiers.NOTE);
             collision.Dispose();
             body.SetMassMatrix(1, MomentOfInertia.CalcBoxSolid(1, new Vector3(4, 4, 4)));
+            body.LinearDamping = 0;
             body.MaterialGroupID = gameState.NoteMaterial;
             body.UserData = this;
             body.AttachNode(node);
@@ -116,8 +117,10 @@ namespace Bossmen.Levels.Music
             Body noteBody = m_body0.Type == (int)GameStateBossmen.CollisionIdentifiers.NOTE ? m_body0 : m_body1;
             Body other = noteBody == m_body0 ? m_body1 : m_body0;
             Note note = noteBody.UserData as Note;
-            if (note != null)
-                note.Hit(other.UserData is PlayerBossmen);
+            bool player = other.UserData is PlayerBossmen;
+            // A note dropped below the ground's surface rises out of it; it lands on the way down.
+            if (note != null && (player || noteBody.Velocity.y <= 0))
+                note.Hit(player);
             return 0;
         }
     }
