@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using Bossmen;
 using Bossmen.Levels.LaserBarf;
@@ -55,16 +54,15 @@ namespace Tests
             throw new DirectoryNotFoundException("001_Bossmen/src/bin");
         }
 
+        /// <summary>Frames of 1/60 s through the game's frame loop (at least one).</summary>
         void Frames(float seconds)
         {
-            Stopwatch clock = Stopwatch.StartNew();
-            do app.mRoot.RenderOneFrame(); while (clock.Elapsed.TotalSeconds < seconds);
+            FramesUntil(() => false, seconds);
         }
 
-        bool FramesUntil(Func<bool> done, float timeout)
+        bool FramesUntil(Func<bool> done, float seconds)
         {
-            Stopwatch clock = Stopwatch.StartNew();
-            while (!done() && clock.Elapsed.TotalSeconds < timeout) app.mRoot.RenderOneFrame();
+            for (int i = 0; i < System.Math.Max(1, seconds * 60) && !done(); i++) app.mRoot.RenderOneFrame(1 / 60f);
             return done();
         }
 

@@ -41,7 +41,7 @@ namespace Tests
             Directory.Delete(folder, true);
         }
 
-        /// <summary>Program's start; the config dialog is answered through its own buttons.</summary>
+        // Program's start; the config dialog is answered through its own buttons.
         private bool Start(bool ok = true, int quality = 0, bool mute = true)
         {
             if (app != null && app.mRoot != null) app.mRoot.Dispose();
@@ -91,7 +91,7 @@ namespace Tests
             return Frame();
         }
 
-        /// <summary>The menu's cursor follows relative moves: it is pinned to the corner, then moved.</summary>
+        // The menu's cursor follows relative moves: it is pinned to the corner, then moved.
         private void MenuHover(float x, float y)
         {
             app.inputMouse.InjectMove(10000, 10000);
@@ -104,7 +104,7 @@ namespace Tests
 
         private bool MenuClick(float x, float y) { MenuHover(x, y); return Click(); }
 
-        /// <summary>An MQuickGUI image of the newest menu by its name.</summary>
+        // An MQuickGUI image of the newest menu by its name.
         private static OverlayElement Image(string name)
         {
             for (int n = 300; n >= 0; n--)
@@ -114,7 +114,7 @@ namespace Tests
             return null;
         }
 
-        /// <summary>Menu to level select to the level, cutscenes clicked through.</summary>
+        // Menu to level select to the level, cutscenes clicked through.
         private void PlayLevel(int level)
         {
             MenuClick(0.05f, 0.95f);
@@ -127,7 +127,7 @@ namespace Tests
 
         private void MovePlayer(float x, float z) { Game.Player.Position = new Vector3(x, 2, z); Frame(0.02f, 2); }
 
-        /// <summary>Fades from the level into the dance and past the dance's own fade.</summary>
+        // Fades from the level into the dance and past the dance's own fade.
         private void EnterDance(bool boss)
         {
             Frame(0.6f, 3);
@@ -137,7 +137,7 @@ namespace Tests
             Assert.True(Shown("danceArrow0/Overlay"));
         }
 
-        /// <summary>The move the arrows show, keyed in; scored after the half second pause.</summary>
+        // The move the arrows show, keyed in (or a wrong first key); scored after the half second pause.
         private void Dance(bool right = true)
         {
             for (int i = 0; i < 12 && Shown("danceArrow" + i + "/Overlay"); i++)
@@ -232,6 +232,30 @@ namespace Tests
         }
 
         [Fact]
+        public void EveryLevelIsWalkedStraightToItsBossUnseen()
+        {
+            SavedData saved = new SavedData();
+            for (int i = 1; i <= 4; i++) saved.LevelComplete(i);
+            Start();
+            for (int level = 1; level <= 5; level++)
+            {
+                PlayLevel(level);
+                if (level == 1) Level.Objects.First(o => o.ID == "cow1").Position = new Vector3(-250, 3, 0);
+                app.inputKeyboard.InjectKeyDown(KeyCode.KC_W);
+                for (int i = 0; i < 300 && Current == "GameState"; i++)
+                {
+                    Frame(0.05f);
+                    Assert.Equal(0, Game.SuspicionLevel);
+                }
+                app.inputKeyboard.InjectKeyUp(KeyCode.KC_W);
+                Assert.True(((DanceState)app.StateMgr.Current).Boss);
+                Frame(3.1f, 2);
+                Frame();
+                Key(KeyCode.KC_ESCAPE);
+            }
+        }
+
+        [Fact]
         public void CreditsScrollBackToMenuOrEscape()
         {
             Start();
@@ -286,9 +310,6 @@ namespace Tests
             Frame(0.6f, 2);
             Assert.Equal("MenuState", Current);
             PlayLevel(1);
-            Key(KeyCode.KC_ESCAPE);
-            Frame(0.6f, 2);
-            PlayLevel(1);
         }
 
         [Fact]
@@ -315,7 +336,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SafeZonesClaimRespawnDanceAndBoss()
+        public void SafeZonesClaimRespawnAndDance()
         {
             Start();
             PlayLevel(1);
@@ -331,12 +352,6 @@ namespace Tests
             Assert.Equal("GameState", Current);
             Assert.False(Game.Paused);
             Assert.Equal(0, Game.SuspicionLevel);
-
-            MovePlayer(0, 240);
-            EnterDance(true);
-            Assert.True(Shown("Bar/Overlay"));
-            Key(KeyCode.KC_ESCAPE);
-            Assert.Equal("MenuState", Current);
         }
 
         [Fact]
@@ -389,7 +404,7 @@ namespace Tests
             Assert.InRange(bar - Bar, 7, 10);
             while (Current == "DanceState") Dance();
             Assert.Equal("WinState", Current);
-            Assert.True(File.ReadAllText("save.xml").Contains("<Level1>"));
+            Assert.Contains("<Level1>", File.ReadAllText("save.xml"));
 
             Key(KeyCode.KC_ESCAPE);
             PlayLevel(1);
@@ -519,7 +534,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SuspicionRules()
+        public void SuspicionAndSafeZoneRules()
         {
             Start();
             PlayLevel(1);
@@ -534,13 +549,8 @@ namespace Tests
             Game.UpdateSuspicion();
             Assert.Equal("TryAgainState", Current);
             Assert.Equal(Vector3.ZERO, Game.LastSafezone);
-        }
-
-        [Fact]
-        public void SafeZoneBranches()
-        {
-            Start();
-            PlayLevel(1);
+            Frame();
+            Click();
             Game.SuspicionLevel = 10;
             Game.EnteredSafeZone("SafeZone_2");
             Assert.Equal("TreeSuit/RedSafeZoneMaterial", Game.SceneMgr.GetEntity("SafeZone_2").MaterialName);

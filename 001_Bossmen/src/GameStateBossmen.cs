@@ -74,7 +74,6 @@ namespace Bossmen
             CEDebug.WriteLine("Level " + level);
             Sound.LoadSound("HeroHurt", "herohurt.wav", false);
             controls.Add("Quit", KeyCode.KC_ESCAPE).KeyDown += new KeyControl.KeyEventHandler(GameState_KeyDownQuit);
-            sceneMgr.AmbientLight = new ColourValue(0.5f, 0.5f, 0.5f);
 
             CreateMaterials();
             CreateTerrain("Arena", new Vector3(ArenaSize, 100, ArenaSize), new Vector3(0, -50, 0));

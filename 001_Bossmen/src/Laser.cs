@@ -162,10 +162,13 @@ namespace Bossmen
         {
             gameState.Lasers.Remove(this);
             body.Dispose();
-            gameState.SceneMgr.DestroyEntity(name);
-            gameState.SceneMgr.DestroyParticleSystem(name + "_particle");
-            gameState.SceneMgr.DestroyLight(name + "_light");
-            gameState.SceneMgr.DestroySceneNode(name + "_Node");
+            SceneManager sceneMgr = gameState.SceneMgr;
+            if (sceneMgr == null || !sceneMgr.HasSceneNode(name + "_Node"))
+                return;
+            sceneMgr.DestroyEntity(name);
+            sceneMgr.DestroyParticleSystem(name + "_particle");
+            sceneMgr.DestroyLight(name + "_light");
+            sceneMgr.DestroySceneNode(name + "_Node");
         }
     }
 }

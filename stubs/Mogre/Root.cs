@@ -83,13 +83,19 @@ namespace Mogre
         /// </summary>
         public bool RenderOneFrame()
         {
+            if (clock.IsRunning && clock.ElapsedMilliseconds < 10)
+                Thread.Sleep(10 - (int)clock.ElapsedMilliseconds);
+            return RenderOneFrame((float)clock.Elapsed.TotalSeconds);
+        }
+
+        /// <summary>One frame as RenderOneFrame(), with the given seconds since the last frame.</summary>
+        public bool RenderOneFrame(float timeSinceLastFrame)
+        {
             Application.DoEvents();
             if (WindowClosed)
                 return false;
-            if (clock.IsRunning && clock.ElapsedMilliseconds < 10)
-                Thread.Sleep(10 - (int)clock.ElapsedMilliseconds);
             FrameEvent evt = new FrameEvent();
-            evt.timeSinceLastFrame = evt.timeSinceLastEvent = (float)clock.Elapsed.TotalSeconds;
+            evt.timeSinceLastFrame = evt.timeSinceLastEvent = timeSinceLastFrame;
             clock.Restart();
             FrameListener.FrameStartedHandler handlers = FrameStarted;
             if (handlers != null)

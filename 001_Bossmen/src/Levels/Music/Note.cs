@@ -102,8 +102,11 @@ namespace Bossmen.Levels.Music
         {
             gameState.Notes.Remove(this);
             body.Dispose();
-            gameState.SceneMgr.DestroyEntity(name);
-            gameState.SceneMgr.DestroySceneNode(name + "_Node");
+            SceneManager sceneMgr = gameState.SceneMgr;
+            if (sceneMgr == null || !sceneMgr.HasSceneNode(name + "_Node"))
+                return;
+            sceneMgr.DestroyEntity(name);
+            sceneMgr.DestroySceneNode(name + "_Node");
         }
     }
 
