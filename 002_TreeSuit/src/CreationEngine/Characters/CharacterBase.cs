@@ -126,7 +126,7 @@ namespace CreationEngine.Characters
 
         public Vector3 Right
         {
-            get { return Orientation * -Vector3.UNIT_X; }
+            get { return Orientation * Vector3.UNIT_X; }
         }
 
         public AnimationSet Animations
