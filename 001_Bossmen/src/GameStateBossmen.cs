@@ -73,7 +73,6 @@ namespace Bossmen
             base.CreateScene();
             CEDebug.WriteLine("Level " + level);
             Sound.LoadSound("HeroHurt", "herohurt.wav", false);
-            controls.Add("Quit", KeyCode.KC_ESCAPE).KeyDown += new KeyControl.KeyEventHandler(GameState_KeyDownQuit);
 
             CreateMaterials();
             CreateTerrain("Arena", new Vector3(ArenaSize, 100, ArenaSize), new Vector3(0, -50, 0));
@@ -235,11 +234,6 @@ namespace Bossmen
             debugData.SetInfo("Health", player.Health.ToString());
             debugData.SetInfo("Boss", boss.Health.ToString());
             debugData.Show();
-        }
-
-        void GameState_KeyDownQuit(string name, KeyCode pressed)
-        {
-            RootApp.SetClosing();
         }
     }
 }
