@@ -195,6 +195,7 @@ namespace MOIS
         private Control window;
         private MouseState state = new MouseState();
         private int liveX, liveY, liveZ, lastX, lastY, lastZ, liveButtons, pressedSinceCapture;
+        private bool moved;
 
         internal Mouse(Control window)
         {
@@ -252,6 +253,13 @@ namespace MOIS
 
         public void InjectMove(int x, int y)
         {
+            // The first position seen is where the pointer was, not a move from the corner.
+            if (!moved)
+            {
+                lastX = x;
+                lastY = y;
+                moved = true;
+            }
             liveX = x;
             liveY = y;
         }
