@@ -28,8 +28,6 @@ namespace MOIS
     public partial class InputManager
     {
         private Control window;
-        private List<Keyboard> keyboards = new List<Keyboard>();
-        private List<Mouse> mice = new List<Mouse>();
 
         private InputManager(Control window)
         {
@@ -41,28 +39,14 @@ namespace MOIS
             return new InputManager(window);
         }
 
-        public static void DestroyInputSystem(InputManager manager)
-        {
-            foreach (Keyboard k in manager.keyboards)
-                k.Detach();
-            foreach (Mouse m in manager.mice)
-                m.Detach();
-            manager.keyboards.Clear();
-            manager.mice.Clear();
-        }
-
         public Keyboard CreateKeyboard()
         {
-            Keyboard k = new Keyboard(window);
-            keyboards.Add(k);
-            return k;
+            return new Keyboard(window);
         }
 
         public Mouse CreateMouse()
         {
-            Mouse m = new Mouse(window);
-            mice.Add(m);
-            return m;
+            return new Mouse(window);
         }
     }
 
@@ -106,14 +90,6 @@ namespace MOIS
                 form.KeyPreview = true;
             window.KeyDown += window_KeyDown;
             window.KeyUp += window_KeyUp;
-        }
-
-        internal void Detach()
-        {
-            if (window == null)
-                return;
-            window.KeyDown -= window_KeyDown;
-            window.KeyUp -= window_KeyUp;
         }
 
         private void window_KeyDown(object sender, KeyEventArgs e)
@@ -209,16 +185,6 @@ namespace MOIS
         }
 
         public MouseState MouseState { get { return state; } }
-
-        internal void Detach()
-        {
-            if (window == null)
-                return;
-            window.MouseMove -= window_MouseMove;
-            window.MouseDown -= window_MouseDown;
-            window.MouseUp -= window_MouseUp;
-            window.MouseWheel -= window_MouseWheel;
-        }
 
         private static bool Map(MouseButtons b, out MouseButtonID id)
         {

@@ -7,7 +7,6 @@ namespace Mogre
     public partial class Math
     {
         public const float PI = (float)System.Math.PI;
-        public const float TWO_PI = 2 * PI;
         public const float HALF_PI = PI / 2;
 
         public static float Abs(float v) { return System.Math.Abs(v); }
@@ -58,7 +57,6 @@ namespace Mogre
         public static readonly Vector3 UNIT_X = new Vector3(1, 0, 0);
         public static readonly Vector3 UNIT_Y = new Vector3(0, 1, 0);
         public static readonly Vector3 UNIT_Z = new Vector3(0, 0, 1);
-        public static readonly Vector3 NEGATIVE_UNIT_X = new Vector3(-1, 0, 0);
         public static readonly Vector3 NEGATIVE_UNIT_Y = new Vector3(0, -1, 0);
         public static readonly Vector3 NEGATIVE_UNIT_Z = new Vector3(0, 0, -1);
         public static readonly Vector3 UNIT_SCALE = new Vector3(1, 1, 1);
@@ -87,7 +85,6 @@ namespace Mogre
         public float DotProduct(Vector3 v) { return x * v.x + y * v.y + z * v.z; }
         public float dotProduct(Vector3 v) { return DotProduct(v); }
         public Vector3 CrossProduct(Vector3 v) { return new Vector3(y * v.z - z * v.y, z * v.x - x * v.z, x * v.y - y * v.x); }
-        public float Distance(Vector3 v) { return (this - v).Length; }
 
         public Quaternion GetRotationTo(Vector3 dest, Vector3 fallbackAxis)
         {
@@ -144,9 +141,6 @@ namespace Mogre
             w = Math.Cos(half); x = s * axis.x; y = s * axis.y; z = s * axis.z;
         }
 
-        public void FromAngleAxis(Radian angle, Vector3 axis) { this = new Quaternion(angle, axis); }
-
-        public Vector3 XAxis { get { return this * Vector3.UNIT_X; } }
         public Vector3 YAxis { get { return this * Vector3.UNIT_Y; } }
         public Vector3 ZAxis { get { return this * Vector3.UNIT_Z; } }
         private float Norm { get { return w * w + x * x + y * y + z * z; } }

@@ -10,7 +10,6 @@ namespace Mogre
         public static bool IsThrown { get; private set; }
         public static OgreException LastException { get; private set; }
         public string FullDescription { get; private set; }
-        public string Description { get { return FullDescription; } }
 
         /// <summary>Records the error as the last OGRE exception and throws an SEHException.</summary>
         public static void Throw(string description)

@@ -56,7 +56,6 @@ namespace Mogre
             return OgreException.Add(sceneManagers, instanceName, new SceneManager(instanceName), "scene manager");
         }
 
-        public SceneManager GetSceneManager(string name) { return OgreException.Find(sceneManagers, name, "scene manager"); }
         public bool HasSceneManager(string name) { return name != null && sceneManagers.ContainsKey(name); }
 
         public void DestroySceneManager(SceneManager sm)
@@ -222,8 +221,6 @@ namespace Mogre
                 OgreException.Throw("Index out of bounds in RenderTarget::getViewport.");
             return viewports[index];
         }
-
-        public void RemoveAllViewports() { viewports.Clear(); }
 
         /// <summary>Repaints the window at once (also outside the frame loop, e.g. while loading).</summary>
         public void Update()

@@ -75,7 +75,6 @@ namespace Mogre
         public void DestroySceneNode(SceneNode node) { DestroySceneNode(node.Name); }
 
         public Camera CreateCamera(string name) { return OgreException.Add(cameras, name, new Camera(name, this), "camera"); }
-        public Camera GetCamera(string name) { return OgreException.Find(cameras, name, "camera"); }
         public bool HasCamera(string name) { return name != null && cameras.ContainsKey(name); }
         public void DestroyCamera(Camera cam) { Detach(OgreException.Find(cameras, cam.Name, "camera")); cameras.Remove(cam.Name); }
 
@@ -95,10 +94,8 @@ namespace Mogre
         public void DestroyParticleSystem(string name) { Detach(OgreException.Find(particles, name, "particle system")); particles.Remove(name); }
 
         public ManualObject CreateManualObject(string name) { return OgreException.Add(manuals, name, new ManualObject(name), "manual object"); }
-        public void DestroyManualObject(string name) { Detach(OgreException.Find(manuals, name, "manual object")); manuals.Remove(name); }
 
         public RaySceneQuery CreateRayQuery(Ray ray) { return new RaySceneQuery(this, ray); }
-        public void DestroyQuery(RaySceneQuery query) { }
 
         /// <summary>Throws when the material isn't declared, as OGRE does.</summary>
         public void SetSkyBox(bool enable, string materialName, float distance, bool drawFirst)
@@ -161,7 +158,6 @@ namespace Mogre
         public void SetScale(float x, float y, float z) { scale = new Vector3(x, y, z); }
         public Vector3 GetScale() { return scale; }
         public void Scale(Vector3 s) { scale = scale * s; }
-        public void Translate(Vector3 d) { Position = Position + d; }
         public void Yaw(Radian angle) { Orientation = Orientation * new Quaternion(angle, Vector3.UNIT_Y); }
 
         public Quaternion _getDerivedOrientation() { return Parent == null ? Orientation : Parent._getDerivedOrientation() * Orientation; }
@@ -322,7 +318,6 @@ namespace Mogre
 
         public override string MovableType { get { return "Entity"; } }
         public string MaterialName { get; private set; }
-        public bool HasSkeleton { get { return true; } }
         public AnimationStateSet AllAnimationStates { get { return animations; } }
 
         public AxisAlignedBox BoundingBox { get { return new AxisAlignedBox(-1, -1, -1, 1, 1, 1); } }
@@ -477,8 +472,6 @@ namespace Mogre
         public string TemplateName { get; private set; }
         public float DefaultWidth { get; set; }
         public float DefaultHeight { get; set; }
-        public ushort NumEmitters { get { return (ushort)emitters.Length; } }
-        public ushort NumAffectors { get { return (ushort)affectors.Length; } }
 
         public ParticleEmitter GetEmitter(ushort index)
         {

@@ -205,7 +205,7 @@ namespace MogreNewt
         private SceneNode node;
         internal Vector3 position = Vector3.ZERO, velocity = Vector3.ZERO;
         internal Quaternion orientation = Quaternion.IDENTITY;
-        private Vector3 force = Vector3.ZERO, torque = Vector3.ZERO;
+        private Vector3 force = Vector3.ZERO;
         internal bool disposed;
 
         public event ForceCallbackHandler ForceCallback;
@@ -236,7 +236,6 @@ namespace MogreNewt
         public MaterialID MaterialGroupID { get; set; }
         public int ContinuousCollisionMode { get; set; }
         public bool IsGravityEnabled { get; set; }
-        public bool IsFreezed { get; private set; }
         public float Mass { get; private set; }
         public Vector3 Intertia { get; private set; }
         public Vector3 CenterOfMass { get; set; }
@@ -262,16 +261,6 @@ namespace MogreNewt
         public void AddForce(Vector3 f)
         {
             force = force + f;
-        }
-
-        public void AddTorque(Vector3 t)
-        {
-            torque = torque + t;
-        }
-
-        public void Unfreeze()
-        {
-            IsFreezed = false;
         }
 
         public void SetPositionOrientation(Vector3 pos, Quaternion orient)
@@ -305,9 +294,7 @@ namespace MogreNewt
             position = position + velocity * dt;
             Vector3 w = Omega;
             Vector3 ad = AngularDamping;
-            w = new Vector3(Spin(w.x, torque.x, Intertia.x, dt) * Math.Max(0, 1 - ad.x * dt),
-                Spin(w.y, torque.y, Intertia.y, dt) * Math.Max(0, 1 - ad.y * dt),
-                Spin(w.z, torque.z, Intertia.z, dt) * Math.Max(0, 1 - ad.z * dt));
+            w = new Vector3(w.x * Math.Max(0, 1 - ad.x * dt), w.y * Math.Max(0, 1 - ad.y * dt), w.z * Math.Max(0, 1 - ad.z * dt));
             Omega = w;
             float speed = w.Length;
             if (speed > 0)
@@ -316,12 +303,6 @@ namespace MogreNewt
                 orientation.Normalise();
             }
             force = Vector3.ZERO;
-            torque = Vector3.ZERO;
-        }
-
-        private static float Spin(float omega, float torque, float inertia, float dt)
-        {
-            return inertia > 0 ? omega + torque / inertia * dt : omega;
         }
 
         /// <summary>The world-axis box that holds the body's shape; false for no shape.</summary>
