@@ -84,10 +84,7 @@ namespace CreationEngine
             if (window == null)
                 window = mRoot.CreateRenderWindow("CreationEngine", 800, 600, false);
             ResourceGroupManager.Singleton.InitialiseAllResourceGroups();
-
-            if (OverlayManager.Singleton.GetByName(DebugOverlayName) == null)
-                OverlayManager.Singleton.ParseScript(ResourceGroupManager.Singleton.OpenResource("OgreDebugPanel.overlay"), ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
-            ShowDebugOverlay = showDebugOverlay;
+            LoadDebugOverlay();
 
             inputManager = InputManager.CreateInputSystem(window.Form);
             inputKeyboard = inputManager.CreateKeyboard();
@@ -95,6 +92,16 @@ namespace CreationEngine
 
             Init();
             return true;
+        }
+
+        /// <summary>
+        /// Reads the debug panel from OgreDebugPanel.overlay unless it exists, shown as ShowDebugOverlay says.
+        /// </summary>
+        internal void LoadDebugOverlay()
+        {
+            if (OverlayManager.Singleton.GetByName(DebugOverlayName) == null)
+                OverlayManager.Singleton.ParseScript(ResourceGroupManager.Singleton.OpenResource("OgreDebugPanel.overlay"), ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
+            ShowDebugOverlay = showDebugOverlay;
         }
 
         /// <summary>

@@ -221,11 +221,7 @@ namespace CreationEngine
             overlays.DestroyAllOverlayElements();
             overlays.DestroyAll();
             if (debugPanel)
-            {
-                overlays.ParseScript(ResourceGroupManager.Singleton.OpenResource("OgreDebugPanel.overlay"),
-                    ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
-                rootApp.ShowDebugOverlay = rootApp.ShowDebugOverlay;
-            }
+                rootApp.LoadDebugOverlay();
         }
 
         /// <summary>

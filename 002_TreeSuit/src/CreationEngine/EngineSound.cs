@@ -15,7 +15,7 @@ namespace CreationEngine
     {
         private class Track
         {
-            public string File;
+            public string Id;
             public bool Loop;
             public uint Length;
         }
@@ -34,7 +34,10 @@ namespace CreationEngine
         /// <summary>
         /// The id of the music track playing, or null.
         /// </summary>
-        public string CurrentMusic { get; private set; }
+        public string CurrentMusic
+        {
+            get { return currentMusic == null ? null : currentMusic.Id; }
+        }
 
         /// <summary>
         /// The channel count only matters to a sound device, which there is none of.
@@ -46,7 +49,7 @@ namespace CreationEngine
 
         public void LoadSound(string id, string file, bool loop)
         {
-            sounds[id] = Open(file, loop);
+            sounds[id] = Open(id, file, loop);
         }
 
         public void UnloadSound(string id)
@@ -66,7 +69,7 @@ namespace CreationEngine
 
         public void LoadMusic(string id, string file, bool loop)
         {
-            music[id] = Open(file, loop);
+            music[id] = Open(id, file, loop);
         }
 
         public void UnloadMusic(string id)
@@ -87,7 +90,6 @@ namespace CreationEngine
         public void PlayMusic(string id, float volume)
         {
             currentMusic = Find(music, id);
-            CurrentMusic = id;
             musicClock.Reset();
             musicClock.Start();
         }
@@ -95,7 +97,6 @@ namespace CreationEngine
         public void StopMusic()
         {
             currentMusic = null;
-            CurrentMusic = null;
             musicClock.Reset();
         }
 
@@ -133,12 +134,12 @@ namespace CreationEngine
             return track;
         }
 
-        private static Track Open(string file, bool loop)
+        private static Track Open(string id, string file, bool loop)
         {
             DataStreamPtr stream = ResourceGroupManager.Singleton.OpenResource(file);
             string path = stream.FileName;
             stream.Close();
-            return new Track { File = path, Loop = loop, Length = ReadLength(path) };
+            return new Track { Id = id, Loop = loop, Length = ReadLength(path) };
         }
 
         /// <summary>
