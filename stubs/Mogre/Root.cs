@@ -90,12 +90,12 @@ namespace Mogre
         /// <summary>One frame as RenderOneFrame(), with the given seconds since the last frame.</summary>
         public bool RenderOneFrame(float timeSinceLastFrame)
         {
+            clock.Restart();
             Application.DoEvents();
             if (WindowClosed)
                 return false;
             FrameEvent evt = new FrameEvent();
             evt.timeSinceLastFrame = evt.timeSinceLastEvent = timeSinceLastFrame;
-            clock.Restart();
             FrameListener.FrameStartedHandler handlers = FrameStarted;
             if (handlers != null)
             {
