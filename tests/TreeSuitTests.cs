@@ -302,6 +302,7 @@ namespace Tests
             Assert.Equal(163, Game.Player.CameraPosition.y);
             Key(KeyCode.KC_O);
             Assert.Equal(ShadowTechnique.SHADOWTYPE_STENCIL_ADDITIVE, Game.SceneMgr.ShadowTechnique);
+            Assert.Contains("ShadowType: SHADOWTYPE_STENCIL_ADDITIVE", El("Core/DebugText").Caption);
             Key(KeyCode.KC_P);
             Assert.True(Shown("Core/DebugOverlay"));
             Assert.Contains("camera y", El("Core/DebugText").Caption);

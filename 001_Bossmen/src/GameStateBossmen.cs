@@ -233,7 +233,6 @@ namespace Bossmen
             debugData.SetInfo("Level", level.ToString());
             debugData.SetInfo("Health", player.Health.ToString());
             debugData.SetInfo("Boss", boss.Health.ToString());
-            debugData.Show();
         }
     }
 }

@@ -44,7 +44,10 @@ namespace CreationEngine
 
         public void SetInfo(string name, string value)
         {
+            string old;
+            if (info.TryGetValue(name, out old) && old == value) return;
             info[name] = value;
+            Show();
         }
 
         public void Update(float elapsedTime)
