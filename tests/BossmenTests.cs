@@ -317,6 +317,9 @@ namespace Tests
             Player.RadiusOfCircle = Player.MinRadius;
             Key(KeyCode.KC_W, true); Steps(10); Key(KeyCode.KC_W, false);
             Assert.Equal(Player.MinRadius - 1, Player.RadiusOfCircle);
+            // One strafe step tilts the player by 0.1 rad; released, it levels again.
+            Key(KeyCode.KC_D, true); Steps(1); Key(KeyCode.KC_D, false); Steps(3);
+            Assert.Equal(1, Player.Orientation.YAxis.y, 4);
         }
 
         [Fact]

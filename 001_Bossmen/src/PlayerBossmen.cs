@@ -281,7 +281,7 @@ namespace Bossmen
                 // shot does not aim at the camera's own surroundings.
                 if (result.distance == 0.0f)
                     continue;
-                if (result.distance < closest && result.movable.MovableType.CompareTo("Entity") == 0)
+                if (result.distance < closest && result.movable != null && result.movable.MovableType.CompareTo("Entity") == 0)
                 {
                     closest = result.distance;
                     closestEntity = (Entity)result.movable;
@@ -296,6 +296,7 @@ namespace Bossmen
                     }
                 }
             }
+            gameState.SceneMgr.DestroyQuery(query);
             Vector3 final;
             if (first < 0.0f)
             {
@@ -540,7 +541,7 @@ namespace Bossmen
             if (translateVector.x != 0)
             {
                 // Tilt leans against the strafe by 0.1 rad per callback, capped at ±π/6 (about
-                // 0.52 rad). With no strafe it eases back and snaps to 0 once it is under 0.1.
+                // 0.52 rad). With no strafe it eases back and snaps to 0 once it is at most 0.1.
                 jetpackRotation += (translateVector.x > 0 ? -1 : 1) * 0.1f;
                 if (jetpackRotation > (float)(System.Math.PI / 6))
                     jetpackRotation = (float)(System.Math.PI / 6);
@@ -553,7 +554,7 @@ namespace Bossmen
                     jetpackRotation -= 0.1f;
                 else if (jetpackRotation < -0.1f)
                     jetpackRotation += 0.1f;
-                else if (Mogre.Math.Abs(jetpackRotation) < 0.1f)
+                else if (Mogre.Math.Abs(jetpackRotation) <= 0.1f)
                     jetpackRotation = 0;
 
                 jetpackParticle.GetEmitter(0).Direction = Vector3.NEGATIVE_UNIT_Y;

@@ -97,6 +97,9 @@ namespace Mogre
 
         public RaySceneQuery CreateRayQuery(Ray ray) { return new RaySceneQuery(this, ray); }
 
+        /// <summary>The stand-in keeps no list of its queries, so there is nothing to free.</summary>
+        public void DestroyQuery(RaySceneQuery query) { }
+
         /// <summary>Throws when the material isn't declared, as OGRE does.</summary>
         public void SetSkyBox(bool enable, string materialName, float distance, bool drawFirst)
         {
