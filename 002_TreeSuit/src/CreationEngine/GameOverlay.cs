@@ -94,11 +94,12 @@ namespace CreationEngine
         public void textFromFile(String file)
         {
             System.IO.StreamReader reader = new System.IO.StreamReader("C:\\CreationEngine\\Media\\text\\"+file);
+            String text = "";
             while (!reader.EndOfStream)
             {
-                String text = reader.ReadLine();
-                changeText(text);
+                text += reader.ReadLine() + "\n";
             }
+            changeText(text);
             reader.Close();
         }
  

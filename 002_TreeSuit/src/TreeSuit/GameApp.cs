@@ -172,6 +172,7 @@ namespace TreeSuit
                 fadeVal = 1.0f;
 
             danceCount = 0;
+            gotCorrectString = false;
             updateTime = 0.0f;
             dancingPause = 0.5f;
             startTime = 10.0f;

@@ -224,6 +224,7 @@ namespace TreeSuit
             loadingScreen.SetText("Loading Cutscenes");
             sceneMgr.AmbientLight = new ColourValue(0.7f, 0.7f, 0.7f);
             // Level 5 always starts with the overhead camera.
+            overheadView = levelNumber == 5;
             if (levelNumber == 5) { Player.SetCameraOverhead(); }
             else
             {
@@ -569,6 +570,7 @@ namespace TreeSuit
         {
             if (inDanceState) return;
             fadingOut = true;
+            overlayFadeout.Show();
             nextState = "MenuState";
         }
 

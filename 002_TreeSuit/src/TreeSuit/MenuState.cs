@@ -359,6 +359,7 @@ namespace TreeSuit
             }
             treesuitMovementProgress = treesuitMovementTime;
             leaving = false;
+            currentBackground = 0;
             CEDebug.WriteLine("Entering menu");
             SetupBackground();
             // Both multipliers are based on the height, with 600 pixels as the reference, so mouse
@@ -403,7 +404,7 @@ namespace TreeSuit
             AddImage(sheetLevelSelect, "level4", "leveltrans.png",  new Vector4(0.61f, 0f, 0.185f, 1f), true);
             AddImage(sheetLevelSelect, "level5", "leveltrans.png",  new Vector4(0.81f, 0f, 0.18f, 1f), true);
             AddImage(sheetLevelSelect, "back.png", new Vector4(0.0f, 0.92f, 1f, 0.08f), true);
-            AddImage(sheetLevelSelect, "back_rollover.png", new Vector4(0.0f, 0.92f, 1f, 0.08f), true);
+            AddImage(sheetLevelSelect, "back_rollover.png", new Vector4(0.0f, 0.92f, 1f, 0.08f), false);
             // Each lock panel starts at a level column and extends to the right edge, so one panel
             // covers all higher levels.
             Image level_locked = AddImage(sheetLevelSelect, "2_3_4_5_locked", "level_locked.png",  new Vector4(0.205f, 0.0f, 0.795f, 0.92f), false);
