@@ -223,7 +223,7 @@ namespace TreeSuitEngine
             {
                 canSeePlayer = false;
             }
-            else if (Math.Abs(rad2.ValueDegrees) < 30)
+            else if (Math.Abs(rad2.ValueDegrees) < EnemySightAngle)
             {
                 canSeePlayer = true;
             }

@@ -52,12 +52,12 @@ namespace TreeSuitEngine
         }
 
         /// <summary>
-        /// This check is case sensitive, but LoadCollision lowercases the name, so a body made for
-        /// "Cow..." gets no AnimalCharacter here.
+        /// Like LoadCollision, this check ignores case, so a body made for "Cow..." gets its
+        /// AnimalCharacter here too.
         /// </summary>
         protected override void CollisionLoaded(string name, Mogre.Entity entity, Body body)
         {
-            if (name.Length >= 3 && name.Substring(0, 3) == "cow")
+            if (name.Length >= 3 && name.ToLower().Substring(0, 3) == "cow")
             {
                 body.MaterialGroupID = gameState.MaterialIDManager.GetMaterialID(MaterialTypes.Animal);
                 // Cows wander within 40 units of where they load, with speed 55.
