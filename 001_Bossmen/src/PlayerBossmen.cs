@@ -261,8 +261,8 @@ namespace Bossmen
 
             // GetCameraToViewportRay takes 0–1 viewport coordinates; x=640 on a 1280-wide viewport
             // gives 0.5.
-            normX = (float)x / gameState.Viewport.ActualWidth;
-            normY = (float)y / gameState.Viewport.ActualHeight;
+            normX = x / gameState.Viewport.ActualWidth;
+            normY = y / gameState.Viewport.ActualHeight;
 
             Ray ray = gameState.Camera.GetCameraToViewportRay(normX, normY);
 
@@ -422,7 +422,7 @@ namespace Bossmen
             if (dead)
                 return;
 
-            Quaternion tiltQuat = new Quaternion(new Radian((float)jetpackRotation), Vector3.UNIT_Z);
+            Quaternion tiltQuat = new Quaternion(new Radian(jetpackRotation), Vector3.UNIT_Z);
             tiltQuat.Normalise();
 
             if (cameraStyle == GameStateBossmen.CameraStyles.Fixed)
@@ -467,7 +467,7 @@ namespace Bossmen
                         radiusOfCircle -= 1;
                 }
                 // Yaw follows the angle on the circle, then the jetpack tilt is applied on top.
-                Quaternion newOrientation = new Quaternion(new Radian((float)angleOnCircle - new Radian((float)(System.Math.PI / 2))), Vector3.UNIT_Y);
+                Quaternion newOrientation = new Quaternion(new Radian(angleOnCircle - new Radian((float)(System.Math.PI / 2))), Vector3.UNIT_Y);
                 newOrientation.Normalise();
                 newOrientation = newOrientation * tiltQuat;
                 Body.SetPositionOrientation(Body.Position, newOrientation);
@@ -605,8 +605,8 @@ namespace Bossmen
 
             particles.Add(new KeyValuePair<SceneNode, ParticleSystem>(explosionNode, explosion));
 
-            ((ParticleEmitter)explosion.GetEmitter(0)).EmissionRate = 1000;
-            ((ParticleEmitter)explosion.GetEmitter(0)).ParticleVelocity = 80;
+            explosion.GetEmitter(0).EmissionRate = 1000;
+            explosion.GetEmitter(0).ParticleVelocity = 80;
             explosion.DefaultWidth = 5;
             explosion.DefaultHeight = 5;
 

@@ -251,7 +251,7 @@ namespace TreeSuitEngine
                     // The ray starts inside this enemy's own body, so hits on it are ignored.
                     if (newRay.GetInfoAt(i).mBody != this.Body)
                     {
-                        if (newRay.GetInfoAt(i).mBody == ((CreationObject)this.Player).Body)
+                        if (newRay.GetInfoAt(i).mBody == this.Player.Body)
                         {
                             // distanceToPlayer holds the nearest non-player hit seen so far; a
                             // player hit beyond it is blocked, so the loop stops with canSeePlayer

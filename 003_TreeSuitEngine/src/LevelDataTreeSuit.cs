@@ -73,7 +73,7 @@ namespace TreeSuitEngine
         {
             if (name.Length >= 3 && name.ToLower().Substring(0, 3) == "cow")
             {
-                Collision collision = new MogreNewt.CollisionPrimitives.ConvexHull(world, (Mogre.SceneNode)node);
+                Collision collision = new MogreNewt.CollisionPrimitives.ConvexHull(world, node);
                 Body body = new Body(world, collision, 0);
                 collision.Dispose();
 
@@ -268,7 +268,7 @@ namespace TreeSuitEngine
                 float density = obj.Size.Length * 10.0f;
 
                 obj.collisionType = CollisionTypes.Convex;
-                Collision collision = new MogreNewt.CollisionPrimitives.ConvexHull(gameState.World, (Mogre.SceneNode)obj.Node);
+                Collision collision = new MogreNewt.CollisionPrimitives.ConvexHull(gameState.World, obj.Node);
                 obj.Body.Collision = collision;
                 collision.Dispose();
 

@@ -235,7 +235,7 @@ namespace MQuickGUI
         {
             string group = ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME;
             TextureManager.Singleton.Load(file, group, TextureType.TEX_TYPE_2D);
-            MaterialPtr mat = (MaterialPtr)MaterialManager.Singleton.Create(instanceName + "_RenderTextureMaterial", group);
+            MaterialPtr mat = MaterialManager.Singleton.Create(instanceName + "_RenderTextureMaterial", group);
             mat.GetTechnique(0).GetPass(0).CreateTextureUnitState(file);
             materialName = mat.Name;
             panel.MaterialName = materialName;

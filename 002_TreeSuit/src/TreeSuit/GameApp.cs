@@ -187,7 +187,7 @@ namespace TreeSuit
                 for (int i = 1; i <= 5; i++)
                 {
                     TextureManager.Singleton.Load("tdance" + i + ".png", "General", TextureType.TEX_TYPE_2D);
-                    MaterialPtr m = (MaterialPtr)MaterialManager.Singleton.Create("tdance" + i, ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
+                    MaterialPtr m = MaterialManager.Singleton.Create("tdance" + i, ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
                     m.GetTechnique(0).GetPass(0).CreateTextureUnitState("tdance" + i + ".png");
                     m.GetTechnique(0).GetPass(0).LightingEnabled = false;
                     m.GetTechnique(0).GetPass(0).SetSceneBlending(SceneBlendType.SBT_TRANSPARENT_ALPHA);
@@ -198,14 +198,14 @@ namespace TreeSuit
                     // Boss pictures are chosen by level number, but the material names stay
                     // bdance1..5, so Correct can refer to them without knowing the level.
                     TextureManager.Singleton.Load("b" + level + "dance" + i + ".png", "General", TextureType.TEX_TYPE_2D);
-                    MaterialPtr m = (MaterialPtr)MaterialManager.Singleton.Create("bdance" + i, ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
+                    MaterialPtr m = MaterialManager.Singleton.Create("bdance" + i, ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
                     m.GetTechnique(0).GetPass(0).CreateTextureUnitState("b" + level + "dance" + i + ".png");
                     m.GetTechnique(0).GetPass(0).LightingEnabled = false;
                     m.GetTechnique(0).GetPass(0).SetSceneBlending(SceneBlendType.SBT_TRANSPARENT_ALPHA);
                     m.GetTechnique(0).GetPass(0).DepthCheckEnabled = false;
                 }
                 TextureManager.Singleton.Load("tdancefail.png", "General", TextureType.TEX_TYPE_2D);
-                MaterialPtr mp = (MaterialPtr)MaterialManager.Singleton.Create("tdancefail", ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
+                MaterialPtr mp = MaterialManager.Singleton.Create("tdancefail", ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
                 mp.GetTechnique(0).GetPass(0).CreateTextureUnitState("tdancefail.png");
                 mp.GetTechnique(0).GetPass(0).LightingEnabled = false;
                 mp.GetTechnique(0).GetPass(0).SetSceneBlending(SceneBlendType.SBT_TRANSPARENT_ALPHA);
@@ -359,7 +359,7 @@ namespace TreeSuit
             {
                 // The starting alpha of 1.0 matches fadeVal, and it is lowered each frame in
                 // GameState_FrameStarted.
-                overlayFadeoutTexture = overlayFadeout.GetMaterial().GetTechnique(0).GetPass(0).GetTextureUnitState((ushort)0);
+                overlayFadeoutTexture = overlayFadeout.GetMaterial().GetTechnique(0).GetPass(0).GetTextureUnitState(0);
                 overlayFadeoutTexture.SetAlphaOperation(LayerBlendOperationEx.LBX_MODULATE, LayerBlendSource.LBS_MANUAL, LayerBlendSource.LBS_TEXTURE, 1.0f);
                 }
 
@@ -658,7 +658,7 @@ namespace TreeSuit
                     fadeVal = 0.0f;
                     overlayFadeout.Hide();
 
-                    if (!((GameApp)((EngineGameState)gameState).RootApp).Mute && Boss)
+                    if (!((GameApp)gameState.RootApp).Mute && Boss)
                         gameState.Sound.PlayMusic("Dance", 1f);
 
                     // Arrows first appear once the fade ends, so no key can match a hidden arrow.

@@ -73,7 +73,7 @@ namespace TreeSuit
         /// </summary>
         public Vector3 InSafezonePlayerPos = Vector3.ZERO;
         public GameStateTreeSuit(GameApp rootApp)
-            : base((EngineApp)rootApp)
+            : base(rootApp)
         { loadingScreen = new LoadingScreen(); }
         
         /// <summary>
@@ -151,7 +151,7 @@ namespace TreeSuit
 
             overlayFadeout.Show();
             
-            camera = ((Player)Player).Camera;
+            camera = Player.Camera;
             viewport.Camera = camera;
 
             firstFrame = true;
@@ -264,7 +264,7 @@ namespace TreeSuit
                         scene.SetPosition(0, 0);
                         scene.SetDimensions(1, 1);
                         TextureManager.Singleton.Load(d.File, "General", TextureType.TEX_TYPE_2D, 0);
-                        MaterialPtr CutsceneMaterial = (MaterialPtr)MaterialManager.Singleton.Create(d.File + "_" + id + "_RenderTextureMaterial", ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
+                        MaterialPtr CutsceneMaterial = MaterialManager.Singleton.Create(d.File + "_" + id + "_RenderTextureMaterial", ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
                         CutsceneMaterial.GetTechnique(0).GetPass(0).CreateTextureUnitState(d.File);
                         scene.MaterialName = CutsceneMaterial.Name;
 
@@ -427,7 +427,7 @@ namespace TreeSuit
         void GameState_FrameStarted(float elapsedTime)
         {
             // On the first frame the camera is placed once, with -1 in place of an elapsed time.
-            if (firstFrame) { ((Player)Player).UpdateCamera(-1); firstFrame = false; }
+            if (firstFrame) { Player.UpdateCamera(-1); firstFrame = false; }
 
             float e = elapsedTime;
 
@@ -641,7 +641,7 @@ namespace TreeSuit
         {
             if (Player != null)
             {
-                ((Player)Player).UpdateCamera(elapsedTime);
+                Player.UpdateCamera(elapsedTime);
             }
             base.UpdateCamera(elapsedTime);
         }

@@ -170,7 +170,7 @@ namespace TreeSuit
             panel.SetPosition(0, 0);
             panel.SetDimensions(1, 1);
             TextureManager.Singleton.Load(filename, ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME, TextureType.TEX_TYPE_2D, 0);
-            MaterialPtr mat = (MaterialPtr)MaterialManager.Singleton.Create(filename+ "_RenderTextureMaterial", ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
+            MaterialPtr mat = MaterialManager.Singleton.Create(filename+ "_RenderTextureMaterial", ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
             mat.GetTechnique(0).GetPass(0).CreateTextureUnitState(filename);
             mat.GetTechnique(0).GetPass(0).LightingEnabled = false;
             mat.GetTechnique(0).GetPass(0).SetSceneBlending(SceneBlendType.SBT_TRANSPARENT_ALPHA);
@@ -327,7 +327,7 @@ namespace TreeSuit
                 overlayContainerSplash.SetPosition(0, 0);
                 overlayContainerSplash.SetDimensions(1, 1);
                 TextureManager.Singleton.Load(splashFilename, ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME, TextureType.TEX_TYPE_2D, 0);
-                MaterialPtr mat = (MaterialPtr)MaterialManager.Singleton.Create("Splash" + "_RenderTextureMaterial", ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
+                MaterialPtr mat = MaterialManager.Singleton.Create("Splash" + "_RenderTextureMaterial", ResourceGroupManager.DEFAULT_RESOURCE_GROUP_NAME);
                 mat.GetTechnique(0).GetPass(0).CreateTextureUnitState(splashFilename);
                 mat.GetTechnique(0).GetPass(0).LightingEnabled = false;
                 mat.GetTechnique(0).GetPass(0).DepthCheckEnabled = false;

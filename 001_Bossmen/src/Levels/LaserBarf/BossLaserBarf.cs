@@ -16,7 +16,7 @@ namespace Bossmen.Levels.LaserBarf
         Queue<Laser> lasers = new Queue<Laser>();
 
         public BossLaserBarf(GameStateBossmen gameState) : 
-            base(gameState, "Boss", "bossone.mesh", (string)null, Vector3.UNIT_SCALE, CollisionTypes.Cylinder, true, "idle")
+            base(gameState, "Boss", "bossone.mesh", null, Vector3.UNIT_SCALE, CollisionTypes.Cylinder, true, "idle")
         {
             // Starting at −2 delays the first shot by 4 s; after that the boss shoots every 2 s.
             shootTimer = -shootTime;

@@ -35,7 +35,7 @@ namespace Bossmen.Levels.Music
         List<Note> notesToHide = new List<Note>();
 
         public BossMusic(GameStateBossmen gameState, Vector3 position) : 
-            base(gameState, "Boss", "gramophone.mesh", (string)null, Vector3.UNIT_SCALE, CollisionTypes.Cylinder, true, "crank")
+            base(gameState, "Boss", "gramophone.mesh", null, Vector3.UNIT_SCALE, CollisionTypes.Cylinder, true, "crank")
         {
             Node.Orientation = new Quaternion(new Degree(90), Vector3.UNIT_Y);
             Position = position;
@@ -119,7 +119,7 @@ namespace Bossmen.Levels.Music
             float side = RotateAberration > 0 ? 1 : -1;
             position += Direction*(RotateAberration/4);
             int oHeight = EngineGameState.Rand.Next(15)*(EngineGameState.Rand.Next(2) == 1 ? 1 : -1);
-            position += Up*(float)oHeight;
+            position += Up*oHeight;
 
             Note note = notes.Dequeue();
             note.Drop(position, Orientation * new Quaternion(new Degree(-90 + RotateAberration + sign), Orientation.YAxis));
