@@ -311,7 +311,6 @@ namespace Bossmen
 
             
             
-            Vector3 scale = new Vector3(1.0f, 1.0f, 1.0f);
             // Muzzle: a quarter of the body height above the centre and 4 units ahead.
             Vector3 pos = Position + Up * Size.y/4 + Direction * 4;
 

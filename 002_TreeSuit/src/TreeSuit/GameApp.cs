@@ -682,7 +682,6 @@ namespace TreeSuit
 
             if (Boss)
             {
-                float upd = elapsedTime;
                 if (brainwashLevel < 25)
                     brainwashLevel += elapsedTime * brainwashIncrease * ((25.0f-brainwashLevel)/25.0f * brainwashMultiply/2.0f+1.0f);
                 else

@@ -429,11 +429,9 @@ namespace TreeSuit
             // On the first frame the camera is placed once, with -1 in place of an elapsed time.
             if (firstFrame) { Player.UpdateCamera(-1); firstFrame = false; }
 
-            float e = elapsedTime;
-
             if (fadingOut)
             {
-                fadeValue += e;
+                fadeValue += elapsedTime;
                 
                 // Once the fade is complete, a name starting with "DanceState" pushes the dance
                 // state over this one; any other name replaces this state.
@@ -506,7 +504,6 @@ namespace TreeSuit
                 ani.FrameStarted(elapsedTime);
             }
             Player.FrameStarted(elapsedTime);
-            OverlayElement cs = OverlayManager.Singleton.GetOverlayElement("Core/DebugText");
 
             UpdateSuspicion();
         }

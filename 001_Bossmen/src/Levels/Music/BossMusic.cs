@@ -116,7 +116,6 @@ namespace Bossmen.Levels.Music
             Vector3 position = Position + Right * 40 + new Vector3(0, Size.y * 0.8f, 0);
 
             int sign = EngineGameState.Rand.Next(45)*(EngineGameState.Rand.Next(2) == 1 ? 1 : -1);
-            float side = RotateAberration > 0 ? 1 : -1;
             position += Direction*(RotateAberration/4);
             int oHeight = EngineGameState.Rand.Next(15)*(EngineGameState.Rand.Next(2) == 1 ? 1 : -1);
             position += Up*oHeight;
