@@ -30,7 +30,7 @@ namespace Bossmen
 
         float jetpack = 0;
         bool jetpackByKey = false;
-        CreationEngine.Characters.CharacterBase.KilledHandler c;
+        CreationEngine.Characters.CharacterBase.KilledHandler killed;
         double maxR = System.Math.Cos(new Degree(45).ValueRadians);
         float radiusOfCircle = 200f;
         public float RadiusOfCircle
@@ -82,14 +82,14 @@ namespace Bossmen
             {
                 lock (this)
                 {
-                    c += value;
+                    killed += value;
                 }
             }
             remove
             {
                 lock (this)
                 {
-                    c -= value;
+                    killed -= value;
                 }
             }
         }
@@ -113,9 +113,9 @@ namespace Bossmen
                         gameState.Sound.PlaySound("HeroHurt");
                         health = 0;
                         Kill();
-                        if (c != null)
+                        if (killed != null)
                         {
-                            c();
+                            killed();
                         }
                     }
                 }
@@ -179,8 +179,8 @@ namespace Bossmen
             keyControl.KeyDown += new KeyControl.KeyEventHandler(Jetpack_KeyDown);
             keyControl.KeyUp += new KeyControl.KeyEventHandler(Jetpack_KeyUp);
 
-            ControllerControl x = gameState.controls.Add(Buttons.RightTrigger);
-            x.ButtonDown += new ControllerControl.ControllerEventHandler(Fire_Weapon);
+            ControllerControl controllerControl = gameState.controls.Add(Buttons.RightTrigger);
+            controllerControl.ButtonDown += new ControllerControl.ControllerEventHandler(Fire_Weapon);
 
             gravity = 1f;
             GroundHeight = 10f;
@@ -617,13 +617,13 @@ namespace Bossmen
             particles.Add(new KeyValuePair<SceneNode, ParticleSystem>(explosionNode2, explosion2));
         }
 
-        internal void HitByLaser(float p)
+        internal void HitByLaser(float damage)
         {
             if (!won)
             {
                 // Damage is truncated to a whole number, so 2.9 deals 2; the hit sets rumble to
                 // full.
-                Health -= (int)p;
+                Health -= (int)damage;
                 vibration = 1;
             }
         }

@@ -214,16 +214,16 @@ namespace TreeSuitEngine
             orientationForward.y = 0;
 
             Quaternion quat = orientationForward.GetRotationTo(playerVector);
-            Mogre.Matrix3 out1 = quat.ToRotationMatrix();
-            Mogre.Radian rad, rad2, rad3;
-            out1.ToEulerAnglesXYZ(out rad, out rad2, out rad3);
+            Mogre.Matrix3 rotationMatrix = quat.ToRotationMatrix();
+            Mogre.Radian angleX, angleY, angleZ;
+            rotationMatrix.ToEulerAnglesXYZ(out angleX, out angleY, out angleZ);
             // A pitch or roll beyond 90 degrees means the Euler split has flipped and the yaw
             // value is not the real side angle, so the player counts as behind.
-            if (Math.Abs(rad.ValueDegrees) > 90 || Math.Abs(rad3.ValueDegrees) > 90)
+            if (Math.Abs(angleX.ValueDegrees) > 90 || Math.Abs(angleZ.ValueDegrees) > 90)
             {
                 canSeePlayer = false;
             }
-            else if (Math.Abs(rad2.ValueDegrees) < EnemySightAngle)
+            else if (Math.Abs(angleY.ValueDegrees) < EnemySightAngle)
             {
                 canSeePlayer = true;
             }
@@ -243,8 +243,8 @@ namespace TreeSuitEngine
                 canSeePlayer = false;
                 MogreNewt.BasicRaycast newRay = new MogreNewt.BasicRaycast(this.World,
                     this.PositionBiased + new Vector3(0, this.Size.y * .43f, 0), playerPosition);
-                float firstRayDistance = 0;
-                float distanceToPlayer = float.MaxValue;
+                float playerHitDistance = 0;
+                float nearestObstacleDistance = float.MaxValue;
                 for (int i = 0; i < newRay.HitCount; i++)
                 {
 
@@ -253,16 +253,15 @@ namespace TreeSuitEngine
                     {
                         if (newRay.GetInfoAt(i).mBody == this.Player.Body)
                         {
-                            // distanceToPlayer holds the nearest non-player hit seen so far; a
-                            // player hit beyond it is blocked, so the loop stops with canSeePlayer
-                            // still false.
-                            if (distanceToPlayer != 0 && newRay.GetInfoAt(i).mDistance > distanceToPlayer)
+                            // A player hit beyond the nearest obstacle is blocked, so the loop
+                            // stops with canSeePlayer still false.
+                            if (nearestObstacleDistance != 0 && newRay.GetInfoAt(i).mDistance > nearestObstacleDistance)
                             {
                                 break;
                             }
                             else
                             {
-                                firstRayDistance = newRay.GetInfoAt(i).mDistance;
+                                playerHitDistance = newRay.GetInfoAt(i).mDistance;
                                 canSeePlayer = true;
                             }
                         }
@@ -270,15 +269,15 @@ namespace TreeSuitEngine
                         {
                             // A non-player hit closer than an earlier player hit means something
                             // stands between, so the result is overturned to not seen.
-                            if (firstRayDistance != 0 && newRay.GetInfoAt(i).mDistance < firstRayDistance)
+                            if (playerHitDistance != 0 && newRay.GetInfoAt(i).mDistance < playerHitDistance)
                             {
                                 canSeePlayer = false;
                                 break;
                             }
 
-                            if (newRay.GetInfoAt(i).mDistance < distanceToPlayer)
+                            if (newRay.GetInfoAt(i).mDistance < nearestObstacleDistance)
                             {
-                                distanceToPlayer = newRay.GetInfoAt(i).mDistance;
+                                nearestObstacleDistance = newRay.GetInfoAt(i).mDistance;
                             }
                         }
                     }
@@ -314,19 +313,19 @@ namespace TreeSuitEngine
             orientationForward.y = 0;
 
             Quaternion quat = orientationForward.GetRotationTo(vectorDiff);
-            Mogre.Matrix3 out1 = quat.ToRotationMatrix();
-            Mogre.Radian rad, rad2, rad3;
-            out1.ToEulerAnglesXYZ(out rad, out rad2, out rad3);
+            Mogre.Matrix3 rotationMatrix = quat.ToRotationMatrix();
+            Mogre.Radian angleX, angleY, angleZ;
+            rotationMatrix.ToEulerAnglesXYZ(out angleX, out angleY, out angleZ);
             // Past 120 degrees the yaw from the Euler split is unreliable, so a full half turn is
             // forced instead.
-            if (Math.Abs(rad.ValueDegrees) > 120 || Math.Abs(rad3.ValueDegrees) > 120)
+            if (Math.Abs(angleX.ValueDegrees) > 120 || Math.Abs(angleZ.ValueDegrees) > 120)
             {
-                rad2 = new Degree(180);
+                angleY = new Degree(180);
             }
 
             // Angular velocity scales with the remaining yaw, so turning slows as the target is
             // reached; e.g. 0.5 rad off at TurnSpeed 2 gives an omega of 2.
-            Body.Omega = new Vector3(0, rad2.ValueRadians * 2 * TurnSpeed, 0);
+            Body.Omega = new Vector3(0, angleY.ValueRadians * 2 * TurnSpeed, 0);
         }
 
         protected override void ForceCallback()

@@ -77,10 +77,10 @@ namespace TreeSuitEngine
                 Body body = new Body(world, collision, 0);
                 collision.Dispose();
 
-                Vector3 al = entity.BoundingBox.Size * node.GetScale();
+                Vector3 size = entity.BoundingBox.Size * node.GetScale();
                 // Mass grows with the length of the scaled bounding-box diagonal, 50 per unit.
-                float density = al.Length * 50.0f;
-                Vector3 inertia = MomentOfInertia.CalcBoxSolid(density, al);
+                float density = size.Length * 50.0f;
+                Vector3 inertia = MomentOfInertia.CalcBoxSolid(density, size);
                 body.SetMassMatrix(density, inertia);
                 body.IsGravityEnabled = true;
                 // The offset is given in mesh space, then scaled with the node.
@@ -278,8 +278,8 @@ namespace TreeSuitEngine
                 obj.Body.MaterialGroupID = gameState.MaterialIDManager.GetMaterialID(MaterialTypes.Animal);
 
                 // Squirrels wander within 20 units, faster and with livelier animation than cows.
-                AnimalCharacter char1 = new AnimalCharacter(gameState, obj.Entity, obj.Body, obj.Body.Position, 140, 20, 3.0f, AnimalCharacter.AnimalTypes.Squirrel);
-                animals.Add(char1);
+                AnimalCharacter animal = new AnimalCharacter(gameState, obj.Entity, obj.Body, obj.Body.Position, 140, 20, 3.0f, AnimalCharacter.AnimalTypes.Squirrel);
+                animals.Add(animal);
             }
 
             XmlNode conversationNode = n.SelectSingleNode("Conversation");

@@ -519,10 +519,10 @@ namespace TreeSuit
             suspicionPanel.Width = SuspicionLevel / 100 * (suspicionContainer.Width - 0.02f);
             // The colour goes from green at 0 to yellow at 50 and to red at 100; at 25 it is (0.5,
             // 1, 0).
-            float p = Math.Min(SuspicionLevel, 50) / 50;
-            float m = Math.Min(100 - SuspicionLevel, 50) / 50;
-            ColourValue c = new ColourValue(p, m, 0);
-            textureLifebar.SetColourOperationEx(LayerBlendOperationEx.LBX_BLEND_CURRENT_ALPHA, LayerBlendSource.LBS_MANUAL, LayerBlendSource.LBS_MANUAL, c);
+            float red = Math.Min(SuspicionLevel, 50) / 50;
+            float green = Math.Min(100 - SuspicionLevel, 50) / 50;
+            ColourValue colour = new ColourValue(red, green, 0);
+            textureLifebar.SetColourOperationEx(LayerBlendOperationEx.LBX_BLEND_CURRENT_ALPHA, LayerBlendSource.LBS_MANUAL, LayerBlendSource.LBS_MANUAL, colour);
 
             if (SuspicionLevel >= 100)
             {

@@ -115,13 +115,13 @@ namespace Bossmen.Levels.Music
             // Direction by a quarter of the offset and up or down by as much as 14.
             Vector3 position = Position + Right * 40 + new Vector3(0, Size.y * 0.8f, 0);
 
-            int sign = EngineGameState.Rand.Next(45)*(EngineGameState.Rand.Next(2) == 1 ? 1 : -1);
+            int angleOffset = EngineGameState.Rand.Next(45)*(EngineGameState.Rand.Next(2) == 1 ? 1 : -1);
             position += Direction*(RotateAberration/4);
-            int oHeight = EngineGameState.Rand.Next(15)*(EngineGameState.Rand.Next(2) == 1 ? 1 : -1);
-            position += Up*oHeight;
+            int heightOffset = EngineGameState.Rand.Next(15)*(EngineGameState.Rand.Next(2) == 1 ? 1 : -1);
+            position += Up*heightOffset;
 
             Note note = notes.Dequeue();
-            note.Drop(position, Orientation * new Quaternion(new Degree(-90 + RotateAberration + sign), Orientation.YAxis));
+            note.Drop(position, Orientation * new Quaternion(new Degree(-90 + RotateAberration + angleOffset), Orientation.YAxis));
             notes.Enqueue(note);
         }
 
