@@ -309,7 +309,7 @@ namespace TreeSuit
             danceMove = danceString[rand.Next(danceRange, 8 + danceRange)];
 
             // Set-up the blank arrows
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < danceArrow.Length; i++)
             {
                 // Arrows are centred on the current move's length: a 4-letter move starts at 0.5 -
                 // 0.07*2 = 0.36 and steps by 0.07. Arrows past the move's length get positions too

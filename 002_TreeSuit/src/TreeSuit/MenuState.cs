@@ -49,7 +49,7 @@ namespace TreeSuit
         private int currentBackground = 0;
         private bool leftButtonDown = false;
         float wait = 0;
-        float treesuitMovementProgress = 3;
+        float treesuitMovementProgress = treesuitMovementTime;
         private const float treesuitMovementTime = 3;
 
         private Image treesuitImage;
