@@ -98,7 +98,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job1_StartShowsTheArenaThePlayerAndTheFirstBoss()
+        public void StartShowsTheArenaThePlayerAndTheFirstBoss()
         {
             Frames(0.2f);
             Assert.Same(State, app.StateMgr.Current);
@@ -113,7 +113,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job2_KeysMoveJetpackLiftsAndTheLeftButtonFiresAtTheClickedPoint()
+        public void KeysMoveJetpackLiftsAndTheLeftButtonFiresAtTheClickedPoint()
         {
             Frames(0.1f);
             float angle = Player.AngleOnCircle;
@@ -142,7 +142,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job2_GamepadTriggersDriveTheJetpackAndFireAndItRumbles()
+        public void GamepadTriggersDriveTheJetpackAndFireAndItRumbles()
         {
             Frames(0.1f);
             GamePad.SetState(PlayerIndex.One, new GamePadState(true, new GamePadTriggers(1, 1), new[] { Buttons.RightTrigger }));
@@ -159,7 +159,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job3_BossLasersTakeHealthAndADeadPlayerPlaysTheLevelAgain()
+        public void BossLasersTakeHealthAndADeadPlayerPlaysTheLevelAgain()
         {
             Assert.Equal(35, Player.Health);
             PlayerBossmen first = Player;
@@ -176,7 +176,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job4_LaserBarfTurnsFiresWithCuesDiesAndLevelTwoFollows()
+        public void LaserBarfTurnsFiresWithCuesDiesAndLevelTwoFollows()
         {
             Boss boss = State.Boss;
             Steps(120);
@@ -203,7 +203,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job5_MusicBossWobblesDropsNotesThatHurtAndComeBackAndTakesNoLaserHarm()
+        public void MusicBossWobblesDropsNotesThatHurtAndComeBackAndTakesNoLaserHarm()
         {
             GoToLevel(2);
             BossMusic boss = (BossMusic)State.Boss;
@@ -230,7 +230,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job6_ALaserEndsOnItsEleventhTerrainContactAndNoCollisionPairsPassThrough()
+        public void ALaserEndsOnItsEleventhTerrainContactAndNoCollisionPairsPassThrough()
         {
             Laser laser = PlayerLasers[0];
             laser.Fire(new Vector3(300, 0.5f, 300), Vector3.UNIT_X);
@@ -254,7 +254,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Rule_HealthAndDeath()
+        public void HealthAndDeath()
         {
             Player.HitByLaser(2.9f);
             Assert.Equal(33, Player.Health);
@@ -273,7 +273,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Rule_DamageBySide()
+        public void DamageBySide()
         {
             Boss boss = State.Boss;
             Vector3 between = (Player.Position + boss.Position) * 0.5f;
@@ -290,7 +290,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Rule_TheLaserPoolReusesTheOldestShot()
+        public void TheLaserPoolReusesTheOldestShot()
         {
             Frames(0.1f);
             Vector3 sky = State.Boss.Position + new Vector3(0, 60, 0);
@@ -305,7 +305,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Rule_CircularStyleAngleAndRadiusLimits()
+        public void CircularStyleAngleAndRadiusLimits()
         {
             Frames(0.1f);
             float angle = Player.AngleOnCircle;
@@ -323,7 +323,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Rule_FixedStyleBoundsHold()
+        public void FixedStyleBoundsHold()
         {
             GoToLevel(2);
             Player.MaxX = Player.Position.x + 5;

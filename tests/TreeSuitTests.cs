@@ -15,7 +15,7 @@ namespace Tests
 {
     /// <summary>
     /// TreeSuit through GameApp's states as Program joins them, with the shipped media, in a fresh
-    /// working folder (for save.xml), frames stepped with chosen times: a test a job, then the rules.
+    /// working folder (for save.xml), frames stepped with chosen times.
     /// </summary>
     [Collection("Mogre")]
     public class TreeSuitTests : IDisposable
