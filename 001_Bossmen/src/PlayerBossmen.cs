@@ -376,14 +376,14 @@ namespace Bossmen
                     ((GameStateBossmen)gameState).PlayerDied();
                 }
             }
-            GamePadState gamepadState2 = GamePad.GetState(PlayerIndex.One);
+            GamePadState padState = GamePad.GetState(PlayerIndex.One);
 
-            if (gamepadState2.IsConnected)
+            if (padState.IsConnected)
             {
                 // When a gamepad is connected, the analog left trigger (0–1) overwrites jetpack
                 // every frame. Space or the right mouse button still force it to 1 in
                 // ForceCallback2.
-                jetpack = gamepadState2.Triggers.Left;
+                jetpack = padState.Triggers.Left;
             }
 
             if(vibration > 0)
@@ -394,9 +394,9 @@ namespace Bossmen
                     vibration = 0;
             }
 
-            gamepadState2 = GamePad.GetState(PlayerIndex.One);
+            padState = GamePad.GetState(PlayerIndex.One);
 
-            if (gamepadState2.IsConnected)
+            if (padState.IsConnected)
             {
                 // Jetpack rumble runs 0.15–0.30 on the right motor only; a trigger at 0.5 gives
                 // 0.225. Hit rumble takes over on both motors once it is stronger, or when the

@@ -30,19 +30,19 @@ namespace TreeSuit
 
         protected override bool ShowConfigDialog()
         {
-            ConfigWindow iw = new ConfigWindow(mRoot);
+            ConfigWindow dialog = new ConfigWindow(mRoot);
 
-            if (iw.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                configuration = iw.Configuration;
-                window = iw.Window;
+                configuration = dialog.Configuration;
+                window = dialog.Window;
                 return true;
             }
             else
             {
                 // Only the cancelled dialog is disposed here. After OK its Configuration and
                 // Window are still read.
-                iw.Dispose();
+                dialog.Dispose();
                 return false;
             }
         }
